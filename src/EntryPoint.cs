@@ -41,7 +41,7 @@ namespace vs.com.galretro.dds.rabbitmq.client
 
             m_cf = new ConnectionFactory();
             string sURI = ((Dictionary<string, object>)idcic.GlobalParamMap)["rabbitmq.server.address"].ToString();
-            m_cf.Uri = sURI;
+            m_cf.Uri = new Uri(sURI);
             m_cf.UserName = ((Dictionary<string, object>)idcic.GlobalParamMap)["rabbitmq.server.account"].ToString();
             m_cf.Password = ((Dictionary<string, object>)idcic.GlobalParamMap)["rabbitmq.server.password"].ToString();
             // Publishing and both receive paths encode and decode with this one encoding, so

@@ -63,9 +63,8 @@ namespace vs.com.galretro.dds.rabbitmq.client
             }
             catch (BrokerUnreachableException eMQNotReady)
             {
-                // Clearing the flag makes the next call repeat initialize(), which deletes and
-                // redeclares the queues, so queued messages are lost after an unreachable broker.
-                m_IsInitialized = false;
+                // The flag stays as it is, so a finished setup is not repeated and the queues
+                // keep their messages once the broker is back.
                 Console.WriteLine("{0}, {1}\n{2}", eMQNotReady.Message, eMQNotReady.InnerException.Message,eMQNotReady.StackTrace);
                 throw new Exception(String.Format("{0}, {1}, hostname = {2}", eMQNotReady.Message, eMQNotReady.InnerException.Message,m_cf.HostName), eMQNotReady);
             }
@@ -88,7 +87,6 @@ namespace vs.com.galretro.dds.rabbitmq.client
             }
             catch (BrokerUnreachableException eMQNotReady)
             {
-                m_IsInitialized = false;
                 Console.WriteLine("{0}, {1}\n{2}", eMQNotReady.Message, eMQNotReady.InnerException.Message, eMQNotReady.StackTrace);
                 // Null means the broker could not be reached; on success the consumer tag is
                 // returned.
@@ -108,7 +106,6 @@ namespace vs.com.galretro.dds.rabbitmq.client
             }
             catch (BrokerUnreachableException eMQNotReady)
             {
-                m_IsInitialized = false;
                 Console.WriteLine("{0}, {1}\n{2}", eMQNotReady.Message, eMQNotReady.InnerException.Message, eMQNotReady.StackTrace);
                 return null;
             }

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
+using RabbitMQ.Client.Exceptions;
 using vs.com.dalbero.easbg.easbu.dci.ped.itf;
 using vs.com.galretro.dds.rabbitmq.client.itf;
 using Xunit;
@@ -22,6 +26,40 @@ namespace vs.com.galretro.dds.rabbitmq.client.tests
             public void log(LOG_LEVEL level, string message)
             {
                 Console.WriteLine("{0}: {1}", level, message);
+            }
+        }
+
+        // Carries connections to the broker at localhost; Cut() drops them and, until Down is
+        // cleared, closes each new one at once, so the broker looks briefly unreachable.
+        class Relay
+        {
+            readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
+            readonly List<TcpClient> m_carried = new List<TcpClient>();
+            public volatile bool Down;
+
+            public Relay()
+            {
+                m_listener.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient client = await m_listener.AcceptTcpClientAsync();
+                        if (Down) { client.Close(); continue; }
+                        var broker = new TcpClient("localhost", 5672);
+                        lock (m_carried) m_carried.AddRange(new[] { client, broker });
+                        _ = client.GetStream().CopyToAsync(broker.GetStream());
+                        _ = broker.GetStream().CopyToAsync(client.GetStream());
+                    }
+                });
+            }
+
+            public string Address => "amqp://localhost:" + ((IPEndPoint)m_listener.LocalEndpoint).Port + "/";
+
+            public void Cut()
+            {
+                Down = true;
+                lock (m_carried) { m_carried.ForEach(c => c.Close()); m_carried.Clear(); }
             }
         }
 
@@ -53,6 +91,24 @@ namespace vs.com.galretro.dds.rabbitmq.client.tests
             Assert.Equal("héllo ✓ 1", client.BasicGetString("que12"));
             Assert.Equal("back 2", client.BasicGetString("que12"));
             Assert.Null(client.BasicGetString("que11"));
+        }
+
+        [Fact]
+        public void QueuedTextsOutlastABrieflyUnreachableBroker()
+        {
+            var relay = new Relay();
+            IRabbitMQClient client = Create(Settings(relay.Address));
+            client.BasicPublishString("exg1", "Forward-RK1", "kept");
+            Assert.Equal("kept", client.BasicGetString("que12"));
+
+            relay.Cut();
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try { client.BasicPublishString("exg1", "Forward-RK1", "lost"); return false; }
+                catch (Exception e) { return e.InnerException is BrokerUnreachableException; }
+            }, TimeSpan.FromSeconds(10)));
+            relay.Down = false;
+            Assert.Equal("kept", client.BasicGetString("que11"));
         }
 
         [Fact]

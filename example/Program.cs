@@ -66,7 +66,7 @@ namespace example
 
             app.stop();
             host.Join();
-            // The client's connection thread would keep the process alive.
+            // Ends the process at once, whatever threads the client library still runs.
             Environment.Exit(0);
         }
     }

@@ -242,6 +242,9 @@ namespace vs.com.galretro.dds.rabbitmq.client
         public override void stop()
         {
             base.stop();
+            // Closing the connection closes its channel too; a later call opens both again.
+            if (m_ic != null && m_ic.IsOpen)
+                m_ic.Close();
         }
 
         #region IBasicConsumer Member

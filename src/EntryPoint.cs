@@ -270,7 +270,6 @@ namespace vs.com.galretro.dds.rabbitmq.client
         /// </summary>
         public void HandleBasicDeliver(string consumerTag, ulong deliveryTag, bool redelivered, string exchange, string routingKey, IBasicProperties properties, byte[] body)
         {
-            IBasicProperties ibp = properties;
             string resp = m_encDefault.GetString(body, 0, body.Length);
             if (m_actsBasicGetStringAsyncCallbacks != null)
                 m_actsBasicGetStringAsyncCallbacks(resp);

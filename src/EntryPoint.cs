@@ -7,7 +7,6 @@ using System.Text;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Spring.Context.Support;
-using Spring.Context;
 using vs.com.galretro.dds.rabbitmq.client.itf;
 using vs.com.dalbero.easbg.easbu.dci.ped.impl;
 using vs.com.dalbero.easbg.easbu.dci.ped.itf;
@@ -217,7 +216,7 @@ namespace vs.com.galretro.dds.rabbitmq.client
             Console.Out.WriteLine(Assembly.GetExecutingAssembly().FullName +
                 ": start() is called.");
 
-            IApplicationContext ictx = ContextRegistry.GetContext();
+            ContextRegistry.GetContext();
             // Blocks the calling thread and sends a heartbeat every 3 seconds until IsStopped
             // becomes true; a failed heartbeat is logged and does not stop the loop.
             while (!IsStopped)
